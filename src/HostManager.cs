@@ -2062,7 +2062,7 @@ namespace CalvaBex.Host
 
                     StartFileTransferLogChecking(pipe.Name);
                     deleteWhiteboardFile(pipe.Name);
-                    stickyNotesUtils.StartAndWritetoStickyNotesPipe(pipe, namedPipe.Any() ? StickyNotesUtils.StickyNotesViewStatus.HostSessionExists: StickyNotesUtils.StickyNotesViewStatus.Close);
+                    stickyNotesUtils.StartAndWritetoStickyNotesPipe(pipe, namedPipe.Any() ? StickyNotesUtils.StickyNotesViewStatus.Remove: StickyNotesUtils.StickyNotesViewStatus.Disable);
                 }
 
             }

@@ -74,7 +74,7 @@ namespace CalvaBex.Host
                     PipeSecurity pipesec = new PipeSecurity();
                     PipeAccessRule aceEveryone = new PipeAccessRule("Everyone", PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow);
                     pipesec.AddAccessRule(aceEveryone);
-                    pipeServerStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 1, 1, pipesec);
+                    pipeServerStream = PipeServerFactory.Create(pipeName);
                     pipeServerStream.WaitForConnection();
                 }
                 catch (Exception ex)

@@ -1,0 +1,14 @@
+namespace CalvaBex.Common
+{
+    public enum CodecConnectionStatus
+    {
+        HOSTSTARTTIME1008 = 1008,
+        HOSTAPISESSIONLOG1009 = 1009,
+        HOSTCODECCLOSED1014 = 1014,
+        RDPSWITCHSESSION1016 = 1016,
+        PROXYSERVERFAIL1017 = 1017,
+        INVALIDTOKEN1018 = 1018,
+        ADMINCREDENTIAL1019 = 1019,
+        STICKYNOTES1020 = 1020
+    }
+}

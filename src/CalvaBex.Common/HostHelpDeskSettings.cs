@@ -1,0 +1,7 @@
+namespace CalvaBex.Common
+{
+    public class HostHelpDeskSettings
+    {
+        public string ConnectionId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CalvaBex.Common
+{
+    public enum PlatformType
+    {
+        Windows = 0,
+        Mac = 1
+    }
+}

@@ -1,0 +1,10 @@
+namespace CalvaBex.WebSockets
+{
+    public class SendMessageModel
+    {
+        public string message_type { get; set; }
+        public string to_machine_id { get; set; }
+        public string to_username { get; set; }
+        public MessageDetails message_details { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalvaBexSuite.Model
+{
+    public class LogStartTimeResponse
+    {
+        public string LogSesionID { get; set; }
+    }
+}

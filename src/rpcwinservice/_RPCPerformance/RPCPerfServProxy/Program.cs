@@ -1,0 +1,12 @@
+using System.ServiceProcess;
+
+namespace CalvaBex.Host
+{
+    public static class Program
+    {
+        public static void Main()
+        {
+            ServiceBase.Run(new ServiceBase[] { new RPCPerfServProxyService() });
+        }
+    }
+}
