@@ -39,7 +39,7 @@ namespace CalvaBex.Common
                 string program;
                 string arguments;
                 SplitCommandLine(cmdLine, out program, out arguments);
-                LogWriter.Info("Launching in session " + sessionId + ": " + program + " " + arguments);
+                LogWriter.Info("Launching in session " + sessionId + ": " + program);
 
                 ProcessStartInfo startInfo = new ProcessStartInfo(program, arguments)
                 {
