@@ -74,17 +74,17 @@ namespace CalvaBex.Tests
             Settings["PublicIPUrl"] = ServerFixture.Url + "/ip";
         }
 
-        protected void StartHost(bool waitConnected = true)
+        protected void StartHost(bool waitConnected = true, bool keepData = false)
         {
             KillStandIns();
             foreach (string folder in new[] { "AccessLog", "StartParams", "FileTransferLog", "Whiteboard" })
             {
-                if (Directory.Exists(Path.Combine(DataPath, folder)))
+                if (!keepData && Directory.Exists(Path.Combine(DataPath, folder)))
                 {
                     Directory.Delete(Path.Combine(DataPath, folder), true);
                 }
             }
-            if (Directory.Exists(StandInPath))
+            if (!keepData && Directory.Exists(StandInPath))
             {
                 Directory.Delete(StandInPath, true);
             }
@@ -134,6 +134,15 @@ namespace CalvaBex.Tests
             };
             var response = http.PostAsync(ServerFixture.Url + "/viewer/send?host=PH_" + HostId, new StringContent(message.ToString(), Encoding.UTF8, "application/json")).Result;
             Assert.True(response.IsSuccessStatusCode, "viewer send " + command);
+        }
+
+        // A session: startHost answered, the codec launched and connected to its pipe.
+        protected void StartSession()
+        {
+            StartHost();
+            Send("startHost", StartHostParams());
+            WaitForReply("startViewer");
+            WaitForApp("RpcCodec", "connected: RpcCodecPipe_" + Viewer);
         }
 
         protected object StartHostParams(object extra = null)
@@ -199,6 +208,13 @@ namespace CalvaBex.Tests
         protected static void WaitForApp(string name, string part, int count = 1)
         {
             WaitFor(() => Count(AppLog(name), part) >= count, 20000, name + " log to hold " + count + " x " + part + ":\n" + AppLog(name));
+        }
+
+        protected static bool IsRunning(string name)
+        {
+            var pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f net48/" + name + ".exe") { UseShellExecute = false, RedirectStandardOutput = true });
+            pgrep.WaitForExit();
+            return pgrep.ExitCode == 0;
         }
 
         protected static string LogFile

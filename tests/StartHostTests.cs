@@ -1,3 +1,4 @@
+using CalvaBex.Common;
 using System.IO;
 using Xunit;
 
@@ -16,6 +17,77 @@ namespace CalvaBex.Tests
             Assert.Equal("c1", (string)reply["connectionId"]);
             WaitForApp("RpcCodec", "connected: RpcCodecPipe_" + Viewer);
             WaitFor(() => File.Exists(Path.Combine(DataPath, "StartParams", Viewer + ".txt")), 5000);
+        }
+
+        [Fact]
+        public void StartHostWithoutTheCodecRepliesHostNotReady()
+        {
+            string codec = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "RpcCodec.exe");
+            File.Move(codec, codec + ".away");
+            try
+            {
+                StartHost();
+                Send("startHost", StartHostParams());
+
+                WaitForReply("hostNotReady");
+                Assert.DoesNotContain("startViewer", Replies());
+            }
+            finally
+            {
+                File.Move(codec + ".away", codec);
+            }
+        }
+
+        [Fact]
+        public void WindowsAuthenticationFailsThenLocksAfterThreeFailures()
+        {
+            Settings["AccessControlSettings"]["EnableWindowsAuthentication"] = true;
+            StartHost();
+
+            Send("startHost", StartHostParams(new { enableAuth = "1", userNameWin = CredentialManager.Instance.encrypt("ann"), password = CredentialManager.Instance.encrypt("secret") }));
+            WaitForReply("startViewer");
+
+            for (int i = 1; i <= 4; i++)
+            {
+                Send("startHost", StartHostParams(new { enableAuth = "1", userNameWin = CredentialManager.Instance.encrypt("ann"), password = CredentialManager.Instance.encrypt("wrong") }));
+                var reply = WaitForReply("authenticateHostResponse", i);
+                Assert.Equal("False", (string)reply["isAuthenticated"]);
+                Assert.Equal(i == 4 ? "True" : "False", (string)reply["isLocked"]);
+            }
+            Assert.Single(Replies(), "startViewer");
+        }
+
+        [Fact]
+        public void PermissionPromptGrantedStartsTheSession()
+        {
+            Settings["AccessControlSettings"]["EnableRequestPermission"] = true;
+            StartHost();
+            Send("startHost", StartHostParams());
+
+            Assert.Equal("1005", (string)WaitForReply("requestPermissionNeeded")["permissionStatus"]);
+            WaitForApp("RpcRequestPermission", "received: 1005|Bob|" + Viewer);
+            Assert.DoesNotContain("startViewer", Replies());
+            PlayApp("RpcRequestPermission", "1001");
+
+            WaitForReply("startViewer");
+            WaitForApp("RpcCodec", "connected: RpcCodecPipe_" + Viewer);
+        }
+
+        [Fact]
+        public void PermissionPromptWithoutAnswerFollowsTheExpiryMode()
+        {
+            Settings["AccessControlSettings"]["EnableRequestPermission"] = true;
+            Settings["AccessControlSettings"]["RequestExpiryTime"] = 2;
+            StartHost();
+            Send("startHost", StartHostParams());
+
+            WaitForApp("RpcRequestPermission", "received: 1005|Bob|" + Viewer);
+            WaitForReply("startViewer");
+
+            Settings["AccessControlSettings"]["RequestExpiryMode"] = 1;
+            WriteSettings();
+            Send("startHost", StartHostParams(new { connectionId = "c2" }));
+            Assert.Equal("1006", (string)WaitForReply("requestPermissionNeeded", 2)["permissionStatus"]);
         }
     }
 }

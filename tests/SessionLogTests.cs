@@ -1,0 +1,29 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace CalvaBex.Tests
+{
+    public class SessionLogTests : HostTest
+    {
+        [Fact]
+        public void SessionIsLoggedToTheWebApiFromStartToEnd()
+        {
+            StartSession();
+
+            PlayApp("RpcCodec", "1008|{\"StartTime\":\"2026-12-11 10:00:00\",\"ConnectionType\":\"TCP\"}");
+            string sessionId = (string)WaitForReply("passSessionId")["sessionId"];
+            WaitForApp("RpcCodec", "received: 2001|" + sessionId);
+            var start = ApiRecords("updateStartTime", r => (string)r["MachineID"] == HostId).Single();
+            Assert.Equal("TCP", (string)start["ConnectionType"]);
+            Assert.Equal("10.9.9.9", (string)start["ViewerIP"]);
+
+            PlayApp("RpcCodec", "1009|{\"ConnectionType\":\"UDP\"}");
+            WaitFor(() => ApiRecords("updateConnectionType", r => (string)r["SessionLogId"] == sessionId && (string)r["ConnectionType"] == "UDP").Any(), 15000);
+
+            PlayApp("RpcCodec", "1014|{}");
+            WaitFor(() => ApiRecords("updateEndTime", r => (string)r["LogSesionID"] == sessionId).Any(), 15000);
+            WaitFor(() => Directory.GetFiles(Path.Combine(DataPath, "AccessLog")).Length == 0, 5000);
+        }
+    }
+}
