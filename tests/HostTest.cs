@@ -167,7 +167,7 @@ namespace CalvaBex.Tests
             {
                 found = JArray.Parse(Get("/viewer/messages?machine_id=" + Viewer)).Where(m => (string)m["message_details"]["command"] == command).Skip(count - 1).FirstOrDefault();
                 return found != null;
-            }, timeoutMs, "reply " + command + " #" + count + ", got: " + string.Join(",", Replies()));
+            }, timeoutMs, "reply " + command + " #" + count);
             return (JObject)found["message_details"]["params"];
         }
 
