@@ -137,5 +137,42 @@ namespace CalvaBex.Tests
 
             WaitFor(() => ServiceLog().Contains("Virtual printer installed"), 10000);
         }
+
+        [Fact]
+        public void MissingChatOrFileTransferServerRepliesNotReady()
+        {
+            string[] apps = { "RpcChat.exe", "RpcFileTransferServer.exe" };
+            foreach (string app in apps)
+            {
+                File.Move(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, app), Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, app + ".away"));
+            }
+            try
+            {
+                StartHost();
+                Send("startChatServer", AppParams());
+                WaitForReply("hostNotReadyChat");
+                Send("startFTUServer", AppParams());
+                WaitForReply("hostNotReadyFileTransfer");
+            }
+            finally
+            {
+                foreach (string app in apps)
+                {
+                    File.Move(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, app + ".away"), Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, app));
+                }
+            }
+        }
+
+        [Fact]
+        public void FileTransferBlockedByThePolicyPackage()
+        {
+            Settings["Features"]["PolicyUniqueId"] = "P1";
+            Settings["Features"]["EnableFileTransfer"] = false;
+            StartHost();
+            Send("startFTUServer", new { machineId = Viewer, connectionId = "c1", viewerVersion = "1.0.300.0", remoteOS = "0", fileTransferAuth = "true", enableFT = "1" });
+
+            WaitForReply("ftuPolicyResponse");
+            Assert.False(IsRunning("RpcFileTransferServer"));
+        }
     }
 }

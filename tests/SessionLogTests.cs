@@ -25,5 +25,23 @@ namespace CalvaBex.Tests
             WaitFor(() => ApiRecords("updateEndTime", r => (string)r["LogSesionID"] == sessionId).Any(), 15000);
             WaitFor(() => Directory.GetFiles(Path.Combine(DataPath, "AccessLog")).Length == 0, 5000);
         }
+
+        [Fact]
+        public void StartTimeIsSentFromTheAccessLogOnceTheWebApiAnswers()
+        {
+            StartSession();
+            string apiUrl = (string)Settings["ApiUrl"];
+            Settings["ApiUrl"] = "http://127.0.0.1:5099/api";
+            WriteSettings();
+
+            PlayApp("RpcCodec", "1008|{\"StartTime\":\"2026-12-11 10:00:00\",\"ConnectionType\":\"TCP\"}");
+            WaitFor(() => ServiceLog().Contains("Exception in updateStartTime api call"), 15000);
+            Assert.Single(Directory.GetFiles(Path.Combine(DataPath, "AccessLog")));
+
+            Settings["ApiUrl"] = apiUrl;
+            WriteSettings();
+            WaitForReply("passSessionId");
+            Assert.Single(ApiRecords("updateStartTime", r => (string)r["MachineID"] == HostId));
+        }
     }
 }

@@ -89,5 +89,19 @@ namespace CalvaBex.Tests
             Send("startHost", StartHostParams(new { connectionId = "c2" }));
             Assert.Equal("1006", (string)WaitForReply("requestPermissionNeeded", 2)["permissionStatus"]);
         }
+
+        [Fact]
+        public void PersonalKeyAuthenticationChecksTheKey()
+        {
+            Settings["AccessControlSettings"]["EnablePersonalKeyAuthentication"] = true;
+            Settings["AccessControlSettings"]["PersonalKey"] = CredentialManager.Instance.encrypt("1234");
+            StartHost();
+
+            Send("startHost", StartHostParams(new { personalKey = CredentialManager.Instance.encrypt("9999") }));
+            Assert.Equal("Pin", (string)WaitForReply("authenticateHostResponse")["authenticatedType"]);
+
+            Send("startHost", StartHostParams(new { personalKey = CredentialManager.Instance.encrypt("1234") }));
+            WaitForReply("startViewer");
+        }
     }
 }
