@@ -107,7 +107,7 @@ namespace CalvaBex.Host
                 }
 
                 LogWriter.Info("Closing " + appFileName + " for reference id: " + referenceId);
-                killProcess(processId);
+                KillProcess(processId);
             }
             catch (Exception ex)
             {
@@ -128,7 +128,7 @@ namespace CalvaBex.Host
 
                 foreach (int processId in ids)
                 {
-                    killProcess(processId);
+                    KillProcess(processId);
                 }
                 LogWriter.Info("Closed all " + appFileName + " instances: " + ids.Count);
             }
@@ -143,7 +143,7 @@ namespace CalvaBex.Host
             lastActiveSessionId = id;
         }
 
-        private void killProcess(int processId)
+        public static void KillProcess(int processId)
         {
             try
             {
@@ -157,7 +157,7 @@ namespace CalvaBex.Host
             }
             catch (Exception ex)
             {
-                LogWriter.Error("Exception in killProcess: " + ex.Message);
+                LogWriter.Error("Exception in KillProcess: " + ex.Message);
             }
         }
 

@@ -34,7 +34,7 @@ namespace CalvaBex.Host
                 if (oldItem != null)
                 {
                     LogWriter.Info("Codec already running for machine id: " + param.MachineId + ", ending it before the start");
-                    endProcess(oldItem.ProcessId);
+                    RpcAppChatFTUConnect.KillProcess(oldItem.ProcessId);
                 }
 
                 string arguments = "pipe=RpcCodecPipe_" + param.MachineId;
@@ -135,7 +135,7 @@ namespace CalvaBex.Host
 
                 LogWriter.Info("Closing codec for machine id: " + id);
                 item.IsNormalExit = true;
-                endProcess(item.ProcessId);
+                RpcAppChatFTUConnect.KillProcess(item.ProcessId);
 
                 OnProcessExit?.Invoke(item);
             }
@@ -159,7 +159,7 @@ namespace CalvaBex.Host
                 foreach (ProcessItem item in items)
                 {
                     LogWriter.Info("Closing codec on exit for machine id: " + item.StartParam.MachineId);
-                    endProcess(item.ProcessId);
+                    RpcAppChatFTUConnect.KillProcess(item.ProcessId);
                 }
             }
             catch (Exception ex)
@@ -183,7 +183,7 @@ namespace CalvaBex.Host
                 {
                     LogWriter.Info("Closing codec of session " + item.SessionStarted + " for machine id: " + item.StartParam.MachineId + ", active session: " + session);
                     item.IsNormalExit = false;
-                    endProcess(item.ProcessId);
+                    RpcAppChatFTUConnect.KillProcess(item.ProcessId);
 
                     OnProcessExit?.Invoke(item);
                 }
@@ -205,7 +205,7 @@ namespace CalvaBex.Host
                 }
 
                 LogWriter.Info("Terminating codec for machine id: " + id);
-                endProcess(item.ProcessId);
+                RpcAppChatFTUConnect.KillProcess(item.ProcessId);
             }
             catch (Exception ex)
             {
@@ -225,7 +225,7 @@ namespace CalvaBex.Host
                 }
 
                 LogWriter.Info("Restarting codec for machine id: " + id + " in session: " + session);
-                endProcess(item.ProcessId);
+                RpcAppChatFTUConnect.KillProcess(item.ProcessId);
 
                 startHostApp(item.StartParam, session);
             }
@@ -335,24 +335,6 @@ namespace CalvaBex.Host
                 }
             }
             return null;
-        }
-
-        private void endProcess(int processId)
-        {
-            try
-            {
-                Process process = Process.GetProcessById(processId);
-                if (!process.HasExited)
-                {
-                    process.Kill();
-                    process.WaitForExit(5000);
-                }
-                process.Close();
-            }
-            catch (Exception ex)
-            {
-                LogWriter.Error("Exception in endProcess: " + ex.Message);
-            }
         }
 
         private string getCodecFilePath()
