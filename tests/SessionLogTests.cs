@@ -24,6 +24,7 @@ namespace CalvaBex.Tests
             PlayApp("RpcCodec", "1014|{}");
             WaitFor(() => ApiRecords("updateEndTime", r => (string)r["LogSesionID"] == sessionId).Any(), 15000);
             WaitFor(() => Directory.GetFiles(Path.Combine(DataPath, "AccessLog")).Length == 0, 5000);
+            Assert.Single(ApiRecords("updateConnectionType", r => (string)r["SessionLogId"] == sessionId));
         }
 
         [Fact]

@@ -23,5 +23,10 @@ namespace CalvaBex.Common
         public CodecConnectionStatus CodecConnectionStatus { get; set; }
         public string RDPSessionId { get; set; }
         public string AdminCredentials { get; set; }
+
+        public bool ShouldSerializeAdminCredentials()
+        {
+            return false;
+        }
     }
 }

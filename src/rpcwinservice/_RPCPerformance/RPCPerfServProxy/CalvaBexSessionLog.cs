@@ -38,6 +38,11 @@ namespace CalvaBex.Host
                         pipe = copyPipe(pipe);
                         pipe.LogSessionId = stored.LogSessionId;
                     }
+                    if (stored != null && pipe.CanProceedWithConnectionTypeApi && !stored.CanProceedWithConnectionTypeApi && stored.ConnectionType == pipe.ConnectionType)
+                    {
+                        pipe = copyPipe(pipe);
+                        pipe.CanProceedWithConnectionTypeApi = false;
+                    }
 
                     File.WriteAllText(fileName, JsonConvert.SerializeObject(pipe));
                 }

@@ -221,10 +221,6 @@ namespace CalvaBex.Host
                 {
                     JsonConvert.PopulateObject(payload, pipeItem);
                 }
-                else if (status == (int)CodecConnectionStatus.ADMINCREDENTIAL1019)
-                {
-                    pipeItem.AdminCredentials = payload;
-                }
 
                 if (!string.IsNullOrWhiteSpace(connectionType) && pipeItem.ConnectionType != connectionType)
                 {

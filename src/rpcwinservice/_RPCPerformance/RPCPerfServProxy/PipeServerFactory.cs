@@ -1,4 +1,3 @@
-using CalvaBex.Common;
 using System.IO.Pipes;
 
 namespace CalvaBex.Host
