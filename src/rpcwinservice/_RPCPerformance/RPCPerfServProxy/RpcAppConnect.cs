@@ -30,13 +30,6 @@ namespace CalvaBex.Host
         {
             try
             {
-                ProcessItem oldItem = removeProcessItem(param.MachineId);
-                if (oldItem != null)
-                {
-                    LogWriter.Info("Codec already running for machine id: " + param.MachineId + ", ending it before the start");
-                    RpcAppChatFTUConnect.KillProcess(oldItem.ProcessId);
-                }
-
                 string arguments = "pipe=RpcCodecPipe_" + param.MachineId;
                 string cmdLine = "\"" + getCodecFilePath() + "\" " + arguments + " params=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(param)));
 
