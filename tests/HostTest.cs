@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -76,7 +77,7 @@ namespace CalvaBex.Tests
 
         protected void StartHost(bool waitConnected = true, bool keepData = false)
         {
-            KillStandIns();
+            EndStandIns();
             foreach (string folder in new[] { "AccessLog", "StartParams", "FileTransferLog", "Whiteboard" })
             {
                 if (!keepData && Directory.Exists(Path.Combine(DataPath, folder)))
@@ -115,12 +116,22 @@ namespace CalvaBex.Tests
         public void Dispose()
         {
             StopHost();
-            KillStandIns();
+            EndStandIns();
         }
 
-        private static void KillStandIns()
+        // Ends this run's stand-ins by their own way out: `exit 0` into the control file of each that has a log.
+        private static void EndStandIns()
         {
-            Process.Start("pkill", "-f \"net48/(Rpc|ScribblerOverlay)\"").WaitForExit();
+            if (!Directory.Exists(StandInPath))
+            {
+                return;
+            }
+            string[] names = Directory.GetFiles(StandInPath, "*.log").Select(Path.GetFileNameWithoutExtension).ToArray();
+            foreach (string name in names)
+            {
+                PlayApp(name, "exit 0");
+            }
+            WaitFor(() => !names.Any(IsRunning), 20000, "stand-ins to exit");
         }
 
         // The viewer: sends a command to this host through the broker, reads what the host sent back.
@@ -210,11 +221,23 @@ namespace CalvaBex.Tests
             WaitFor(() => Count(AppLog(name), part) >= count, 20000, name + " log to hold " + count + " x " + part + ":\n" + AppLog(name));
         }
 
+        // Whether a stand-in whose pid its log holds still runs under that name.
         protected static bool IsRunning(string name)
         {
-            var pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f net48/" + name + ".exe") { UseShellExecute = false, RedirectStandardOutput = true });
-            pgrep.WaitForExit();
-            return pgrep.ExitCode == 0;
+            foreach (Match pid in Regex.Matches(AppLog(name), @"^pid: (\d+)", RegexOptions.Multiline))
+            {
+                try
+                {
+                    if (File.ReadAllText("/proc/" + pid.Groups[1].Value + "/cmdline").Contains(name + ".exe"))
+                    {
+                        return true;
+                    }
+                }
+                catch (IOException)
+                {
+                }
+            }
+            return false;
         }
 
         protected static string LogFile

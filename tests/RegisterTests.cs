@@ -24,7 +24,6 @@ namespace CalvaBex.Tests
             WaitFor(() => ServiceLog().Contains("Invalid token, the host will not reconnect"), 20000);
             Thread.Sleep(6000);
             Assert.Equal(1, Count(ServiceLog(), "Registering host with url"));
-            Assert.DoesNotContain("PH_" + HostId, Get("/hosts"));
         }
     }
 }

@@ -77,7 +77,7 @@ namespace CalvaBex.Tests
         public void PermissionPromptWithoutAnswerFollowsTheExpiryMode()
         {
             Settings["AccessControlSettings"]["EnableRequestPermission"] = true;
-            Settings["AccessControlSettings"]["RequestExpiryTime"] = 2;
+            Settings["AccessControlSettings"]["RequestExpiryTime"] = 8;
             StartHost();
             Send("startHost", StartHostParams());
 

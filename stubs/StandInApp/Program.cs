@@ -2,11 +2,12 @@
 // chat (RpcChat.exe), file-transfer server (RpcFileTransferServer.exe), access notifier (RpcAccessNotifier.exe),
 // permission prompt (RpcRequestPermission.exe), sticky notes (RpcStickyNotes.exe), whiteboard overlay (ScribblerOverlay.exe)
 // and utility (RpcUtility.exe). One program, copied under each name; its name is its exe's file name.
-// It logs its command line to <temp>/calvabex-standins/<name>.log. With `pipe=<name>` (or, as RpcStickyNotes, the fixed
+// It logs its command line and pid to <temp>/calvabex-standins/<name>.log. With `pipe=<name>` (or, as RpcStickyNotes, the fixed
 // RpcStickyNotesPipe) it connects to the host's pipe as the real program would, logs each line received ("received: ..."),
 // and exits 0 when the host closes the pipe. Each full line appended to <temp>/calvabex-standins/<name>.in is written into
 // the pipe ("sent: ..."); the line `exit N` ends it with code N.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -31,6 +32,7 @@ namespace CalvaBex.StandIn
             long controlPos = File.Exists(controlPath) ? new FileInfo(controlPath).Length : 0;
 
             Log("start: " + string.Join(" ", args));
+            Log("pid: " + Process.GetCurrentProcess().Id);
 
             string pipeArg = args.FirstOrDefault(a => a.StartsWith("pipe=", StringComparison.Ordinal));
             string pipeName = pipeArg != null ? pipeArg.Substring("pipe=".Length) : (name == "RpcStickyNotes" ? "RpcStickyNotesPipe" : null);
