@@ -7,14 +7,12 @@ public sealed class HostConnection
 {
     private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
-    public HostConnection(string machineId, WebSocket socket, bool gzip)
+    public HostConnection(WebSocket socket, bool gzip)
     {
-        MachineId = machineId;
         Socket = socket;
         Gzip = gzip;
     }
 
-    public string MachineId { get; }
     public WebSocket Socket { get; }
     public bool Gzip { get; }
 

@@ -36,7 +36,7 @@ app.Map("/proxy/remotehosts", async (HttpContext ctx) =>
         return Results.BadRequest("machine_id required");
     }
     bool gzip = ctx.Request.Query["gzip_output"].ToString() == "yes";
-    var conn = new HostConnection(machineId, await ctx.WebSockets.AcceptWebSocketAsync(), gzip);
+    var conn = new HostConnection(await ctx.WebSockets.AcceptWebSocketAsync(), gzip);
 
     if (ctx.Request.Query["token"].ToString() != brokerToken)
     {

@@ -1,7 +1,7 @@
 // Stand-in for the Windows session API (WTSGetActiveConsoleSessionId, WTSQueryUserToken, CreateProcessAsUser):
 // Linux has no Windows sessions, so every launch starts the command line's program with its arguments in this
 // session (Process.Start, UseShellExecute = false; Mono runs a managed .exe itself) and gives back its pid.
-// The session and show-window arguments are only logged.
+// The session is only logged; the show-window and wait arguments are not used.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -18,21 +18,21 @@ namespace CalvaBex.Common
         public static bool Launch(string cmdLine, out int processId, int show)
         {
             processId = 0;
-            return Start(cmdLine, -1, ref processId, false);
+            return Start(cmdLine, -1, ref processId);
         }
 
         public static bool LaunchInSession(string cmdLine, int sessionId, out int processId, int show)
         {
             processId = 0;
-            return Start(cmdLine, sessionId, ref processId, false);
+            return Start(cmdLine, sessionId, ref processId);
         }
 
         public static bool LaunchInUserSession(string cmdLine, int sessionId, ref int processId, int show, bool wait)
         {
-            return Start(cmdLine, sessionId, ref processId, wait);
+            return Start(cmdLine, sessionId, ref processId);
         }
 
-        private static bool Start(string cmdLine, int sessionId, ref int processId, bool wait)
+        private static bool Start(string cmdLine, int sessionId, ref int processId)
         {
             try
             {
@@ -48,12 +48,6 @@ namespace CalvaBex.Common
                 Process process = Process.Start(startInfo);
                 processId = process.Id;
                 LogWriter.Info("Launched process id " + processId + ": " + program);
-
-                if (wait)
-                {
-                    process.WaitForExit();
-                    LogWriter.Info("Process id " + processId + " exited with code " + process.ExitCode);
-                }
                 return true;
             }
             catch (Exception ex)

@@ -175,14 +175,8 @@ namespace CalvaBex.Host
             {
                 if (processId != 0)
                 {
-                    Process tempProc = Process.GetProcessById(processId);
+                    RpcAppChatFTUConnect.KillProcess(processId);
                     processId = 0;
-                    if (!tempProc.CloseMainWindow())
-                    {
-                        tempProc.Kill();
-                    }
-
-                    tempProc.Close();
                 }
             }
             catch (Exception ex)

@@ -146,11 +146,6 @@ namespace CalvaBex.Host
                     return null;
                 }
 
-                if (fileTransferLog.files == null)
-                {
-                    fileTransferLog.files = new List<string>();
-                }
-
                 fileTransferLog.fileName = fileName;
                 return fileTransferLog;
             }

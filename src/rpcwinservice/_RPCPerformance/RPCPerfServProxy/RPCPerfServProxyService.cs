@@ -9,7 +9,6 @@ namespace CalvaBex.Host
     public class RPCPerfServProxyService : ServiceBase
     {
         private HostManager hostManager;
-        private Thread hostThread;
         private Timer brokerTimer;
         private bool isStopping;
 
@@ -30,8 +29,7 @@ namespace CalvaBex.Host
                 ProxyServerManager.Instance.UpdateProxyServers();
                 hostManager.StartAccessLogChecking();
 
-                hostThread = new Thread(RunHost) { IsBackground = true };
-                hostThread.Start();
+                new Thread(RunHost) { IsBackground = true }.Start();
                 brokerTimer = new Timer(OnBrokerTimer, null, 10000, 10000);
                 NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
             }

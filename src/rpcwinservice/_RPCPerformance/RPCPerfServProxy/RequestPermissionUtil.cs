@@ -1,7 +1,6 @@
 using CalvaBex.Common;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
@@ -174,13 +173,7 @@ namespace CalvaBex.Host
             {
                 if (processId != 0)
                 {
-                    Process tempProc = Process.GetProcessById(processId);
-                    if (!tempProc.HasExited && !tempProc.CloseMainWindow())
-                    {
-                        tempProc.Kill();
-                    }
-
-                    tempProc.Close();
+                    RpcAppChatFTUConnect.KillProcess(processId);
                 }
             }
             catch (Exception ex)
