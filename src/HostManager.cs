@@ -171,7 +171,7 @@ namespace CalvaBex.Host
 
                 try
                 {
-                    File.Delete(startParamPath + "\\" + obj.StartParam.MachineId + ".txt");
+                    File.Delete(startParamPath + "\\" + Path.GetFileName(obj.StartParam.MachineId) + ".txt");
                 }
                 catch (Exception ex)
                 {
@@ -1175,7 +1175,7 @@ namespace CalvaBex.Host
                 param.AccessControlSettings = StorageFactory.DefaultStorage.GetAccessControlSettings();
                 if (!string.IsNullOrWhiteSpace(isAuthNeeded) && param.AccessControlSettings != null)
                 {
-                    param.AccessControlSettings.EnableWindowsAuthentication = isAuthNeeded == "1";
+                    param.AccessControlSettings.EnableWindowsAuthentication = param.AccessControlSettings.EnableWindowsAuthentication || isAuthNeeded == "1";
                 }
 
                 if (param.AppFeatures != null)
@@ -1417,7 +1417,7 @@ namespace CalvaBex.Host
                 {
                     Directory.CreateDirectory(startParamPath);
                 }
-                string fileName = startParamPath + "\\" + machineId + ".txt";
+                string fileName = startParamPath + "\\" + Path.GetFileName(machineId) + ".txt";
                 if (File.Exists(fileName))
                 {
                     File.Delete(fileName);
@@ -1517,7 +1517,7 @@ namespace CalvaBex.Host
 
                 if (!string.IsNullOrWhiteSpace(isAuthNeeded) && param.AccessControlSettings != null)
                 {
-                    param.AccessControlSettings.EnableWindowsAuthentication = isAuthNeeded == "1";
+                    param.AccessControlSettings.EnableWindowsAuthentication = param.AccessControlSettings.EnableWindowsAuthentication || isAuthNeeded == "1";
                 }
 
                 int waitTime = 0;
@@ -1717,7 +1717,7 @@ namespace CalvaBex.Host
 
                 if (!string.IsNullOrWhiteSpace(isAuthNeeded) && param.AccessControlSettings != null)
                 {
-                    param.AccessControlSettings.EnableWindowsAuthentication = isAuthNeeded == "1";
+                    param.AccessControlSettings.EnableWindowsAuthentication = param.AccessControlSettings.EnableWindowsAuthentication || isAuthNeeded == "1";
                 }
 
                 if (param.AccessControlSettings.EnablePersonalKeyAuthentication || param.AccessControlSettings.EnableWindowsAuthentication)
@@ -1758,12 +1758,15 @@ namespace CalvaBex.Host
                 return false;
             }
 
-            var verify = Sessionlist.Where(x => x.Key == machineId);
-            if (verify.Any())
+            lock (Sessionlist)
             {
-                if (verify.FirstOrDefault().Value == sessionKey)
+                var verify = Sessionlist.Where(x => x.Key == machineId);
+                if (verify.Any())
                 {
-                    return true;
+                    if (verify.FirstOrDefault().Value == sessionKey)
+                    {
+                        return true;
+                    }
                 }
             }
 
@@ -1774,12 +1777,15 @@ namespace CalvaBex.Host
         {
             try
             {
-                if (Sessionlist.Where(x => x.Key == key).Any())
+                lock (Sessionlist)
                 {
-                    Sessionlist.Remove(key);
-                }
+                    if (Sessionlist.Where(x => x.Key == key).Any())
+                    {
+                        Sessionlist.Remove(key);
+                    }
 
-                Sessionlist.Add(key, value);
+                    Sessionlist.Add(key, value);
+                }
             }
             catch (Exception ex)
             {
@@ -1792,9 +1798,12 @@ namespace CalvaBex.Host
         {
             try
             {
-                if (Sessionlist.Where(x => x.Key == key).Any())
+                lock (Sessionlist)
                 {
-                    Sessionlist.Remove(key);
+                    if (Sessionlist.Where(x => x.Key == key).Any())
+                    {
+                        Sessionlist.Remove(key);
+                    }
                 }
             }
             catch (Exception ex)
@@ -2082,8 +2091,8 @@ namespace CalvaBex.Host
             try
             {
                 bool createdNew = true;
-                EventWaitHandle eventToSetok = new EventWaitHandle(false, EventResetMode.AutoReset, "Global\\HelpDeskPerformanceServiceUAC-SendAdmin-Ok", out createdNew, rpcAppConnector.GetEventWaitHandleSecurity());
-                EventWaitHandle eventToSetcancel = new EventWaitHandle(false, EventResetMode.AutoReset, "Global\\HelpDeskPerformanceServiceUAC-SendAdmin-Cancel", out createdNew, rpcAppConnector.GetEventWaitHandleSecurity());
+                EventWaitHandle eventToSetok = new EventWaitHandle(false, EventResetMode.AutoReset, "Global\\HelpDeskPerformanceServiceUAC-SendAdmin-Ok", out createdNew);
+                EventWaitHandle eventToSetcancel = new EventWaitHandle(false, EventResetMode.AutoReset, "Global\\HelpDeskPerformanceServiceUAC-SendAdmin-Cancel", out createdNew);
 
                 WaitHandle[] waitHandles = new WaitHandle[2];
                 waitHandles[0] = eventToSetok;
@@ -2106,6 +2115,8 @@ namespace CalvaBex.Host
                         break;
                     }
                 }
+                eventToSetok.Close();
+                eventToSetcancel.Close();
             }
             catch (Exception ex)
             {
@@ -2152,7 +2163,7 @@ namespace CalvaBex.Host
                 {
                     ProxyServerManager.Instance.SetNextNearestProxyServer(pipe.Name, detail);
 
-                    string fileName = startParamPath + "\\" + pipe.Name + ".txt";
+                    string fileName = startParamPath + "\\" + Path.GetFileName(pipe.Name) + ".txt";
                     ReceiveMessageModel data = LoadStartParams(fileName);
                     if (data != null)
                     {
@@ -2247,6 +2258,7 @@ namespace CalvaBex.Host
                             isApiCalledSuccess = true;
                             LogWriter.Info("For the machine " + ConnectionData.MachineID + " Start time: " + pipe.StartTime + " LogSesionId " + LogStartTimeResponse.LogSesionID + " received as response from updateStartTime api");
                         }
+                        rpcSessionLog.MarkApiCallProgress(pipe, false);
                     }
                     catch (Exception ex)
                     {
@@ -2320,6 +2332,7 @@ namespace CalvaBex.Host
                             rpcSessionLog.DeleteAccessLogData(fileNameToDelete);
                             LogWriter.Info("For the machine " + ConnectionData.MachineID + " api updateEndTime called with LogSesionId " + pipe.LogSessionId);
                         }
+                        rpcSessionLog.MarkApiCallProgress(pipe, false);
                     }
                     catch (Exception ex)
                     {
@@ -2605,6 +2618,7 @@ namespace CalvaBex.Host
             string eventname = "Global\\ExitCodecAbort_host_" + machineId;
             EventWaitHandle eventToSetaborthost = new EventWaitHandle(false, EventResetMode.AutoReset, eventname);
             eventToSetaborthost.Set();
+            eventToSetaborthost.Close();
             LogWriter.Info("Code exit event set with event name: " + eventname);
         }
 
@@ -2852,7 +2866,7 @@ namespace CalvaBex.Host
         {
             try
             {
-                File.Delete(whiteboardPath + "\\" + machineid + ".txt");
+                File.Delete(whiteboardPath + "\\" + Path.GetFileName(machineid) + ".txt");
             }
             catch (Exception ex)
             {

@@ -77,6 +77,12 @@ namespace CalvaBex.Tests
             PlayApp("RpcCodec", "1020|{}");
 
             WaitForApp("RpcStickyNotes", "received: 1001|Bob|" + Viewer);
+
+            // The app ends without its close code: the next message starts it again.
+            PlayApp("RpcStickyNotes", "exit 0");
+            WaitFor(() => !IsRunning("RpcStickyNotes"), 10000);
+            PlayApp("RpcCodec", "1020|{}");
+            WaitForApp("RpcStickyNotes", "received: 1001|Bob|" + Viewer, 2);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace CalvaBex.Tests
         }
 
         [Fact]
-        public void StartTimeIsSentFromTheAccessLogOnceTheWebApiAnswers()
+        public void StartAndEndTimeAreSentFromTheAccessLogOnceTheWebApiAnswers()
         {
             StartSession();
             string apiUrl = (string)Settings["ApiUrl"];
@@ -39,10 +39,23 @@ namespace CalvaBex.Tests
             WaitFor(() => ServiceLog().Contains("Exception in updateStartTime api call"), 15000);
             Assert.Single(Directory.GetFiles(Path.Combine(DataPath, "AccessLog")));
 
+            Settings["ApiUrl"] = apiUrl + "/down";
+            WriteSettings();
+            WaitFor(() => ServiceLog().Contains("Api updateStartTime answered 404"), 15000);
+
             Settings["ApiUrl"] = apiUrl;
             WriteSettings();
-            WaitForReply("passSessionId");
+            string sessionId = (string)WaitForReply("passSessionId")["sessionId"];
             Assert.Single(ApiRecords("updateStartTime", r => (string)r["MachineID"] == HostId));
+
+            Settings["ApiUrl"] = apiUrl + "/down";
+            WriteSettings();
+            PlayApp("RpcCodec", "1014|{}");
+            WaitFor(() => ServiceLog().Contains("Api updateEndTime answered 404"), 15000);
+
+            Settings["ApiUrl"] = apiUrl;
+            WriteSettings();
+            WaitFor(() => ApiRecords("updateEndTime", r => (string)r["LogSesionID"] == sessionId).Any(), 20000);
         }
     }
 }

@@ -20,6 +20,17 @@ namespace CalvaBex.Tests
         }
 
         [Fact]
+        public void StartParamsOfAMachineIdWithFolderPartsStayInTheirFolder()
+        {
+            StartHost();
+            Send("startHost", StartHostParams(new { machineId = "../../../../tmp/" + Viewer }));
+
+            WaitForReply("startViewer");
+            WaitFor(() => File.Exists(Path.Combine(DataPath, "StartParams", Viewer + ".txt")), 5000);
+            Assert.False(File.Exists(Path.Combine("/tmp", Viewer + ".txt")));
+        }
+
+        [Fact]
         public void StartHostWithoutTheCodecRepliesHostNotReady()
         {
             string codec = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "RpcCodec.exe");
@@ -55,6 +66,17 @@ namespace CalvaBex.Tests
                 Assert.Equal(i == 4 ? "True" : "False", (string)reply["isLocked"]);
             }
             Assert.Single(Replies(), "startViewer");
+        }
+
+        [Fact]
+        public void WindowsAuthenticationOfTheHostIsNotTurnedOffByTheViewer()
+        {
+            Settings["AccessControlSettings"]["EnableWindowsAuthentication"] = true;
+            StartHost();
+
+            Send("startHost", StartHostParams(new { enableAuth = "0" }));
+            Assert.Equal("True", (string)WaitForReply("authenticateHostResponse")["enableWindowsAuth"]);
+            Assert.DoesNotContain("startViewer", Replies());
         }
 
         [Fact]

@@ -283,7 +283,7 @@ namespace CalvaBex.Host
 
         private string getAccessLogFileName(string name)
         {
-            return Path.Combine(accessLogPath, name + ".json");
+            return Path.Combine(accessLogPath, Path.GetFileName(name) + ".json");
         }
 
         private Pipe readPipe(string fileName)

@@ -36,6 +36,7 @@ namespace CalvaBex.Host
             catch (Exception ex)
             {
                 LogWriter.Error("Exception in OnStart: " + ex.Message);
+                throw;
             }
         }
 

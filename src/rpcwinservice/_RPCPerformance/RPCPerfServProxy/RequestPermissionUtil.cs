@@ -109,6 +109,7 @@ namespace CalvaBex.Host
 
                 closeApp(processId);
                 server.Close();
+                answered.Close();
 
                 if (!isStopped)
                 {

@@ -282,8 +282,8 @@ namespace CalvaBex.Host
                 if (adminOkEvent == null)
                 {
                     bool createdNew = true;
-                    adminOkEvent = new EventWaitHandle(false, EventResetMode.AutoReset, adminOkEventName, out createdNew, GetEventWaitHandleSecurity());
-                    adminCancelEvent = new EventWaitHandle(false, EventResetMode.AutoReset, adminCancelEventName, out createdNew, GetEventWaitHandleSecurity());
+                    adminOkEvent = new EventWaitHandle(false, EventResetMode.AutoReset, adminOkEventName, out createdNew);
+                    adminCancelEvent = new EventWaitHandle(false, EventResetMode.AutoReset, adminCancelEventName, out createdNew);
                 }
 
                 if (authenticated)

@@ -80,6 +80,8 @@ namespace CalvaBex.Host
                 catch (Exception ex)
                 {
                     LogWriter.Info("Exception occurred at sticky notes connectionPipe" + ex.Message);
+                    CloseStickyNotePipe();
+                    return;
                 }
 
                 processPendingStickyNotePipes();
@@ -95,7 +97,7 @@ namespace CalvaBex.Host
             {
                 if (pipeServerStream != null && pipeServerStream.IsConnected)
                 {
-                    foreach (var item in stickyPipesPending)
+                    foreach (var item in stickyPipesPending.ToList())
                     {
                         WritetoStickyNotesPipe(item.Item2, item.Item1);
                         Thread.Sleep(10);
@@ -115,7 +117,11 @@ namespace CalvaBex.Host
                 while (!IsPipeThreadExit)
                 {
                     string sentence = reader.ReadLine();
-                    if (!string.IsNullOrWhiteSpace(sentence))
+                    if (sentence == null)
+                    {
+                        CloseStickyNotePipe();
+                    }
+                    else if (!string.IsNullOrWhiteSpace(sentence))
                     {
                         ReadStickyNotePipe(sentence);
                     }
