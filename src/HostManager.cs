@@ -657,15 +657,15 @@ namespace CalvaBex.Host
         {
             if (bSendMsgToViewer)
             {
-                var sendData_ = new SendMessageModel();
-                sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                sendData_.message_details = new MessageDetails();
-                sendData_.to_machine_id = receiveData.from_machine_id;
-                sendData_.to_username = receiveData.getReplyToUserName();
+                var sendData = new SendMessageModel();
+                sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                sendData.message_details = new MessageDetails();
+                sendData.to_machine_id = receiveData.from_machine_id;
+                sendData.to_username = receiveData.getReplyToUserName();
 
                 var rpcFeatures = StorageFactory.DefaultStorage.GetFeatures();
 
-                sendData_.message_details.Set("startViewer", new Dictionary<string, string>
+                sendData.message_details.Set("startViewer", new Dictionary<string, string>
                     {
                         { "serverUrl", domainName },
                         { "serverLatency", proxyServer.ResponseTime.ToString() },
@@ -691,7 +691,7 @@ namespace CalvaBex.Host
                         { "hostVersion", ApplicationUtils.GetProductVersion() }
                     });
 
-                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                 await commManager.Send(sendMsg);
                 LogWriter.Info("Websocket Host sending respose msg to viewer: " + sendMsg);
 
@@ -764,12 +764,12 @@ namespace CalvaBex.Host
 
             StartRpcChatApp(domainname, machineId, connectionId, viewerName, viewerVersion, remoteOS);
 
-            var sendData_ = new SendMessageModel();
-            sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-            sendData_.message_details = new MessageDetails();
-            sendData_.to_machine_id = from_machine_id;
-            sendData_.to_username = touser_name;
-            sendData_.message_details.Set("startChatClient", new Dictionary<string, string>
+            var sendData = new SendMessageModel();
+            sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+            sendData.message_details = new MessageDetails();
+            sendData.to_machine_id = from_machine_id;
+            sendData.to_username = touser_name;
+            sendData.message_details.Set("startChatClient", new Dictionary<string, string>
                 {
                     { "machineId", machineId },
                     { "serverUrl", domainname },
@@ -778,7 +778,7 @@ namespace CalvaBex.Host
                     { "hostInitiated", hostInitiated.ToString() }
                 });
 
-            string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+            string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
             LogWriter.Debug("Websocket Host sending respose msg to chat: " + sendMsg);
             await commManager.Send(sendMsg);
         }
@@ -867,16 +867,16 @@ namespace CalvaBex.Host
         {
             try
             {
-                var sendData_ = new SendMessageModel();
-                sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                sendData_.message_details = new MessageDetails();
-                sendData_.to_machine_id = toId;
-                sendData_.to_username = toUserName;
+                var sendData = new SendMessageModel();
+                sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                sendData.message_details = new MessageDetails();
+                sendData.to_machine_id = toId;
+                sendData.to_username = toUserName;
 
-                sendData_.message_details.Set("ftuPolicyResponse", new Dictionary<string, string>
+                sendData.message_details.Set("ftuPolicyResponse", new Dictionary<string, string>
                 { });
 
-                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                 LogWriter.Debug("Websocket Host sending respose msg to viewer: " + sendMsg);
                 await commManager.Send(sendMsg);
             }
@@ -928,16 +928,16 @@ namespace CalvaBex.Host
         {
             try
             {
-                var sendData_ = new SendMessageModel();
-                sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                sendData_.message_details = new MessageDetails();
-                sendData_.to_machine_id = toId;
-                sendData_.to_username = toUserName;
+                var sendData = new SendMessageModel();
+                sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                sendData.message_details = new MessageDetails();
+                sendData.to_machine_id = toId;
+                sendData.to_username = toUserName;
 
-                sendData_.message_details.Set("hostNotReadyChat", new Dictionary<string, string>
+                sendData.message_details.Set("hostNotReadyChat", new Dictionary<string, string>
                 { });
 
-                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                 LogWriter.Debug("Websocket Host sending respose msg to viewer: " + sendMsg);
                 await commManager.Send(sendMsg);
             }
@@ -951,16 +951,16 @@ namespace CalvaBex.Host
         {
             try
             {
-                var sendData_ = new SendMessageModel();
-                sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                sendData_.message_details = new MessageDetails();
-                sendData_.to_machine_id = toId;
-                sendData_.to_username = toUserName;
+                var sendData = new SendMessageModel();
+                sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                sendData.message_details = new MessageDetails();
+                sendData.to_machine_id = toId;
+                sendData.to_username = toUserName;
 
-                sendData_.message_details.Set("hostNotReadyFileTransfer", new Dictionary<string, string>
+                sendData.message_details.Set("hostNotReadyFileTransfer", new Dictionary<string, string>
                 { });
 
-                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                 LogWriter.Debug("Websocket Host sending respose msg to viewer: " + sendMsg);
                 await commManager.Send(sendMsg);
             }
@@ -988,13 +988,13 @@ namespace CalvaBex.Host
                         sessionKey = Guid.NewGuid().ToString();
                     }
 
-                    var sendData_ = new SendMessageModel();
-                    sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                    sendData_.message_details = new MessageDetails();
-                    sendData_.to_machine_id = receiveData.from_machine_id;
-                    sendData_.to_username = receiveData.getReplyToUserName();
+                    var sendData = new SendMessageModel();
+                    sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                    sendData.message_details = new MessageDetails();
+                    sendData.to_machine_id = receiveData.from_machine_id;
+                    sendData.to_username = receiveData.getReplyToUserName();
 
-                    sendData_.message_details.Set("startFTUClient", new Dictionary<string, string>
+                    sendData.message_details.Set("startFTUClient", new Dictionary<string, string>
                     {
                         { "machineId", machineId },
                         { "serverUrl", domainName },
@@ -1002,7 +1002,7 @@ namespace CalvaBex.Host
                         { "connectionId", connectionId },
                         { "hostVersion", ApplicationUtils.GetProductVersion() }
                     });
-                    string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                    string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                     LogWriter.Debug("Websocket Host sending respose msg to FTU: " + sendMsg);
                     await commManager.Send(sendMsg);
 
@@ -1010,16 +1010,16 @@ namespace CalvaBex.Host
                 }
                 else
                 {
-                    var sendData_ = new SendMessageModel();
-                    sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                    sendData_.message_details = new MessageDetails();
-                    sendData_.to_machine_id = receiveData.from_machine_id;
-                    sendData_.to_username = receiveData.getReplyToUserName();
+                    var sendData = new SendMessageModel();
+                    sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                    sendData.message_details = new MessageDetails();
+                    sendData.to_machine_id = receiveData.from_machine_id;
+                    sendData.to_username = receiveData.getReplyToUserName();
 
-                    sendData_.message_details.Set("ftuLogOffResponse", new Dictionary<string, string>
+                    sendData.message_details.Set("ftuLogOffResponse", new Dictionary<string, string>
                     {
                     });
-                    string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                    string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                     LogWriter.Debug("Websocket Host sending respose msg to FTU: " + sendMsg);
                     await commManager.Send(sendMsg);
                 }
@@ -1103,17 +1103,17 @@ namespace CalvaBex.Host
         {
             try
             {
-                var sendData_ = new SendMessageModel();
-                sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                sendData_.message_details = new MessageDetails();
-                sendData_.to_machine_id = toId;
-                sendData_.to_username = toUserName;
+                var sendData = new SendMessageModel();
+                sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                sendData.message_details = new MessageDetails();
+                sendData.to_machine_id = toId;
+                sendData.to_username = toUserName;
 
-                sendData_.message_details.Set("hostNotReady", new Dictionary<string, string>
+                sendData.message_details.Set("hostNotReady", new Dictionary<string, string>
                           {
                           });
 
-                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                 LogWriter.Debug("Websocket Host sending respose msg to viewer: " + sendMsg);
                 await commManager.Send(sendMsg);
             }
@@ -1458,20 +1458,20 @@ namespace CalvaBex.Host
             LogWriter.Debug("Process Host Features start");
             try
             {
-                var sendData_ = new SendMessageModel();
-                sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                sendData_.message_details = new MessageDetails();
-                sendData_.to_machine_id = receiveData.from_machine_id;
-                sendData_.to_username = receiveData.getReplyToUserName();
+                var sendData = new SendMessageModel();
+                sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                sendData.message_details = new MessageDetails();
+                sendData.to_machine_id = receiveData.from_machine_id;
+                sendData.to_username = receiveData.getReplyToUserName();
 
                 var rpcFeatures = StorageFactory.DefaultStorage.GetFeatures();
 
-                sendData_.message_details.Set("hostFeatures",
+                sendData.message_details.Set("hostFeatures",
                    new Dictionary<string, string> { { "enableFT", rpcFeatures.EnableFileTransfer.ToString().ToLower() },
                            { "enableChat", rpcFeatures.EnableChat.ToString().ToLower() },
                            { "enableRestart", rpcFeatures.EnableRestart.ToString().ToLower() }});
 
-                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                 LogWriter.Debug("Websocket Host sending respose msg to viewer with Host features: " + sendMsg);
                 await commManager.Send(sendMsg);
             }
@@ -1528,13 +1528,13 @@ namespace CalvaBex.Host
 
                 if (!isAuthenticated)
                 {
-                    var sendData_ = new SendMessageModel();
-                    sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                    sendData_.message_details = new MessageDetails();
-                    sendData_.to_machine_id = receiveData.from_machine_id;
-                    sendData_.to_username = receiveData.getReplyToUserName();
+                    var sendData = new SendMessageModel();
+                    sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                    sendData.message_details = new MessageDetails();
+                    sendData.to_machine_id = receiveData.from_machine_id;
+                    sendData.to_username = receiveData.getReplyToUserName();
 
-                    sendData_.message_details.Set("authenticateHostResponse", new Dictionary<string, string>
+                    sendData.message_details.Set("authenticateHostResponse", new Dictionary<string, string>
                     {
                         { "isAuthenticated", isAuthenticated.ToString() },
                         { "isLocked", locked.ToString() },
@@ -1545,7 +1545,7 @@ namespace CalvaBex.Host
                         { "fileTransferAuth", isFTU.ToString() }
                     });
 
-                    string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                    string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                     LogWriter.Debug("Websocket Host sending respose msg to viewer with authenticate host response: " + sendMsg);
                     await commManager.Send(sendMsg);
                 }
@@ -1824,11 +1824,11 @@ namespace CalvaBex.Host
             LogWriter.Debug("Process HOST_DETAILS_UPDATE websocket message send start");
             try
             {
-                var sendData_ = new SendHostUpdateMessage();
-                sendData_.message_type = WebSocketDef.MESSAGE_TYPE__HOST_DETAILS_UPDATE;
-                sendData_.details = sendData;
+                var updateMessage = new SendHostUpdateMessage();
+                updateMessage.message_type = WebSocketDef.MESSAGE_TYPE__HOST_DETAILS_UPDATE;
+                updateMessage.details = sendData;
 
-                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_, Newtonsoft.Json.Formatting.None, new Newtonsoft.Json.JsonSerializerSettings
+                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(updateMessage, Newtonsoft.Json.Formatting.None, new Newtonsoft.Json.JsonSerializerSettings
                 {
                     NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
                 });
@@ -2290,18 +2290,18 @@ namespace CalvaBex.Host
         {
             LogWriter.Debug("Passed sessionId to Viewer with machine Id : " + pipe.FromMachineId + " and username: " + pipe.ToUserName);
 
-            var sendData_ = new SendMessageModel();
-            sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-            sendData_.message_details = new MessageDetails();
-            sendData_.to_machine_id = pipe.FromMachineId;
-            sendData_.to_username = pipe.ToUserName;
+            var sendData = new SendMessageModel();
+            sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+            sendData.message_details = new MessageDetails();
+            sendData.to_machine_id = pipe.FromMachineId;
+            sendData.to_username = pipe.ToUserName;
 
-            sendData_.message_details.Set("passSessionId", new Dictionary<string, string>
+            sendData.message_details.Set("passSessionId", new Dictionary<string, string>
                     {
                         { "sessionId", sessionId }
                     });
 
-            string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+            string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
             LogWriter.Info("Websocket Host sending respose msg to viewer: " + sendMsg);
             await commManager.Send(sendMsg);
 
@@ -2527,16 +2527,16 @@ namespace CalvaBex.Host
         {
             try
             {
-                var sendData_ = new SendMessageModel();
-                sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                sendData_.message_details = new MessageDetails();
-                sendData_.to_machine_id = toId;
-                sendData_.to_username = toUserName;
+                var sendData = new SendMessageModel();
+                sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                sendData.message_details = new MessageDetails();
+                sendData.to_machine_id = toId;
+                sendData.to_username = toUserName;
 
-                sendData_.message_details.Set("brokerNotReady", new Dictionary<string, string>
+                sendData.message_details.Set("brokerNotReady", new Dictionary<string, string>
                           {
                           });
-                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                 LogWriter.Debug("Websocket Host sending respose msg to viewer: " + sendMsg);
                 await commManager.Send(sendMsg);
             }
@@ -2550,17 +2550,17 @@ namespace CalvaBex.Host
         {
             try
             {
-                var sendData_ = new SendMessageModel();
-                sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                sendData_.message_details = new MessageDetails();
-                sendData_.to_machine_id = toId;
-                sendData_.to_username = toUserName;
+                var sendData = new SendMessageModel();
+                sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                sendData.message_details = new MessageDetails();
+                sendData.to_machine_id = toId;
+                sendData.to_username = toUserName;
 
-                sendData_.message_details.Set("invalidToken", new Dictionary<string, string>
+                sendData.message_details.Set("invalidToken", new Dictionary<string, string>
                           {
                           });
 
-                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                 LogWriter.Debug("Websocket Host sending respose msg to viewer: " + sendMsg);
                 await commManager.Send(sendMsg);
             }
@@ -2626,17 +2626,17 @@ namespace CalvaBex.Host
         {
             try
             {
-                var sendData_ = new SendMessageModel();
-                sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-                sendData_.message_details = new MessageDetails();
-                sendData_.to_machine_id = toId;
-                sendData_.to_username = toUserName;
+                var sendData = new SendMessageModel();
+                sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+                sendData.message_details = new MessageDetails();
+                sendData.to_machine_id = toId;
+                sendData.to_username = toUserName;
 
-                sendData_.message_details.Set("codecViewerExit", new Dictionary<string, string>
+                sendData.message_details.Set("codecViewerExit", new Dictionary<string, string>
                           {
                           });
 
-                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+                string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
                 LogWriter.Info("Websocket Host sending respose msg to viewer: " + sendMsg);
                 await commManager.Send(sendMsg);
             }
@@ -2763,18 +2763,18 @@ namespace CalvaBex.Host
 
         private async Task SendRequestPermissionCommand(ReceiveMessageModel receiveData, int status)
         {
-            var sendData_ = new SendMessageModel();
-            sendData_.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
-            sendData_.message_details = new MessageDetails();
-            sendData_.to_machine_id = receiveData.from_machine_id;
-            sendData_.to_username = receiveData.getReplyToUserName();
+            var sendData = new SendMessageModel();
+            sendData.message_type = WebSocketDef.MESSAGE_TYPE__MESSAGE_TO;
+            sendData.message_details = new MessageDetails();
+            sendData.to_machine_id = receiveData.from_machine_id;
+            sendData.to_username = receiveData.getReplyToUserName();
 
-            sendData_.message_details.Set("requestPermissionNeeded", new Dictionary<string, string>
+            sendData.message_details.Set("requestPermissionNeeded", new Dictionary<string, string>
                           {
                               { "permissionStatus", status.ToString() }
                           });
 
-            string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData_);
+            string sendMsg = Newtonsoft.Json.JsonConvert.SerializeObject(sendData);
             LogWriter.Debug("Websocket Host sending respose msg to viewer: " + sendMsg);
             await commManager.Send(sendMsg);
         }
