@@ -86,7 +86,7 @@ namespace CalvaBex.Host
             namedPipe.PipeNotify += OnPipeNotified;
             accessNotifierPipe.PipeNotify += OnAccessPipeNotified;
             accessNotifierPipe.WhiteboardPipeNotify += OnWhiteboardPipeNotified;
-            accessNotifierPipe.ChatPipeNotifty += OnChatPipeNotified;
+            accessNotifierPipe.ChatPipeNotify += OnChatPipeNotified;
 
             whiteboardUtil.WhiteboardClosed += OnWhiteBoardClosed;
             fileTransferLogUtil.FileTransferLogRead += UpdateFileTransferAsync;
@@ -126,14 +126,14 @@ namespace CalvaBex.Host
             lastDisconnectedSessionId = id;
         }
 
-        private void RpcAppConnector_OnProcessExit(ProcessItem obj)
+        private void RpcAppConnector_OnProcessExit(ProcessItem processItem)
         {
-            if (obj == null)
+            if (processItem == null)
             {
                 return;
             }
 
-            if (!obj.IsNormalExit)
+            if (!processItem.IsNormalExit)
             {
                 LogWriter.Debug("Host Exited Abnormally");
                 Thread restart = new Thread(new ThreadStart(() =>
@@ -143,9 +143,9 @@ namespace CalvaBex.Host
                     {
                         LogWriter.Info("Restarting host from process exit");
 
-                        int? activeSessionId = obj.SessionStarted;
+                        int? activeSessionId = processItem.SessionStarted;
 
-                        if (lastDisconnectedSessionId != null && lastDisconnectedSessionId == obj.SessionStarted)
+                        if (lastDisconnectedSessionId != null && lastDisconnectedSessionId == processItem.SessionStarted)
                         {
                             LogWriter.Info("Session from process is gone, so resetting.");
                             var currentSessionId = WindowsSessionHelper.GetCurrentConsoleSessionId();
@@ -154,7 +154,7 @@ namespace CalvaBex.Host
                             activeSessionId = currentAppSessionId;
                         }
 
-                        startHostApp(obj.StartParam, activeSessionId);
+                        startHostApp(processItem.StartParam, activeSessionId);
                     }
                     catch (Exception ex)
                     {
@@ -166,18 +166,18 @@ namespace CalvaBex.Host
             }
             else
             {
-                LogWriter.Debug("Rpc App Exited Normally : Machine Id - " + obj.StartParam.MachineId);
-                ProcessCodecClosefromExitEvent(obj.StartParam.MachineId);
+                LogWriter.Debug("Rpc App Exited Normally : Machine Id - " + processItem.StartParam.MachineId);
+                ProcessCodecClosefromExitEvent(processItem.StartParam.MachineId);
 
                 try
                 {
-                    File.Delete(startParamPath + "\\" + Path.GetFileName(obj.StartParam.MachineId) + ".txt");
+                    File.Delete(startParamPath + "\\" + Path.GetFileName(processItem.StartParam.MachineId) + ".txt");
                 }
                 catch (Exception ex)
                 {
-                    LogWriter.Error("Failed to delete Start Parameter data : Machine Id - " + obj.StartParam.MachineId + ", Error - " + ex.Message);
+                    LogWriter.Error("Failed to delete Start Parameter data : Machine Id - " + processItem.StartParam.MachineId + ", Error - " + ex.Message);
                 }
-                deleteWhiteboardFile(obj.StartParam.MachineId);
+                deleteWhiteboardFile(processItem.StartParam.MachineId);
                 checkforPrinterUninstall();
             }
         }
@@ -312,12 +312,12 @@ namespace CalvaBex.Host
                 var viewerData = Newtonsoft.Json.JsonConvert.DeserializeObject<ReceiveMessageModel>(response);
                 if (viewerData != null && viewerData.isValid())
                 {
-                    string commaand = viewerData.getCommand();
+                    string command = viewerData.getCommand();
 
-                    if (!string.IsNullOrEmpty(commaand))
+                    if (!string.IsNullOrEmpty(command))
                     {
-                        LogWriter.Info(commaand + " command received from machine id: " + viewerData.from_machine_id + " ,Message: " + response);
-                        switch (commaand)
+                        LogWriter.Info(command + " command received from machine id: " + viewerData.from_machine_id + " ,Message: " + response);
+                        switch (command)
                         {
                             case "startHost":
                                 Task.Run(() =>
@@ -1328,7 +1328,7 @@ namespace CalvaBex.Host
                 namedPipe.PipeNotify -= OnPipeNotified;
                 accessNotifierPipe.PipeNotify -= OnAccessPipeNotified;
                 accessNotifierPipe.WhiteboardPipeNotify -= OnWhiteboardPipeNotified;
-                accessNotifierPipe.ChatPipeNotifty -= OnChatPipeNotified;
+                accessNotifierPipe.ChatPipeNotify -= OnChatPipeNotified;
                 whiteboardUtil.WhiteboardClosed -= OnWhiteBoardClosed;
 
                 fileTransferLogUtil.FileTransferLogRead -= UpdateFileTransferAsync;
@@ -2168,7 +2168,7 @@ namespace CalvaBex.Host
                     if (data != null)
                     {
                         LogWriter.Info("Restarting codec with new proxy server");
-                        rpcAppConnector.TermintaeRpcAppProcess(pipe.Name);
+                        rpcAppConnector.TerminateRpcAppProcess(pipe.Name);
 
                         if (data.IsKeyExists("serverUrl"))
                         {
@@ -2278,10 +2278,10 @@ namespace CalvaBex.Host
 
         private int getViewerType(string remoteOS)
         {
-            int naum;
-            if (!string.IsNullOrWhiteSpace(remoteOS) && int.TryParse(remoteOS, out naum))
+            int osNumber;
+            if (!string.IsNullOrWhiteSpace(remoteOS) && int.TryParse(remoteOS, out osNumber))
             {
-                return CalvaBex_OS_Info.GetOS_Type(naum);
+                return CalvaBex_OS_Info.GetOS_Type(osNumber);
             }
             return (int)CalvaBex_OS_Info.OS_TYPE.OT_WIN;
         }
@@ -2799,9 +2799,9 @@ namespace CalvaBex.Host
             }
         }
 
-        private void OnWhiteboardPipeNotified(string obj)
+        private void OnWhiteboardPipeNotified(string machineId)
         {
-            whiteboardUtil.StartStopWhiteboard(obj);
+            whiteboardUtil.StartStopWhiteboard(machineId);
         }
 
         public void DisableSafeModeReboot(int sessionToUse)

@@ -9,7 +9,7 @@ namespace CalvaBex.Host
     {
         public event Action<string> PipeNotify;
         public event Action<string> WhiteboardPipeNotify;
-        public event Action ChatPipeNotifty;
+        public event Action ChatPipeNotify;
 
         public void CloseIfAppRunning()
         {
@@ -131,7 +131,7 @@ namespace CalvaBex.Host
             else if (parts[0] == "2003")
             {
                 LogWriter.Info("Received 2003 from access notifier for chat");
-                ChatPipeNotifty?.Invoke();
+                ChatPipeNotify?.Invoke();
             }
         }
 

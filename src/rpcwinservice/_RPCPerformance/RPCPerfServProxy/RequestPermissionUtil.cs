@@ -15,9 +15,9 @@ namespace CalvaBex.Host
             lastActiveSessionId = id;
         }
 
-        public bool IsPermissionNeeded(HostAccessControlSettings s)
+        public bool IsPermissionNeeded(HostAccessControlSettings settings)
         {
-            return s != null && s.EnableRequestPermission;
+            return settings != null && settings.EnableRequestPermission;
         }
 
         public void StartPermissionApp(ReceiveMessageModel receiveData)

@@ -187,7 +187,7 @@ namespace CalvaBex.Host
             }
         }
 
-        public void TermintaeRpcAppProcess(string id)
+        public void TerminateRpcAppProcess(string id)
         {
             try
             {
@@ -202,7 +202,7 @@ namespace CalvaBex.Host
             }
             catch (Exception ex)
             {
-                LogWriter.Error("Exception in TermintaeRpcAppProcess: " + ex.Message);
+                LogWriter.Error("Exception in TerminateRpcAppProcess: " + ex.Message);
             }
         }
 

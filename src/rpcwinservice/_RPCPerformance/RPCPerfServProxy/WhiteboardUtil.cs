@@ -77,13 +77,13 @@ namespace CalvaBex.Host
             {
                 if (processId != 0)
                 {
-                    Process tempProc = Process.GetProcessById(processId);
-                    if (!tempProc.CloseMainWindow())
+                    Process process = Process.GetProcessById(processId);
+                    if (!process.CloseMainWindow())
                     {
-                        tempProc.Kill();
+                        process.Kill();
                     }
 
-                    tempProc.Close();
+                    process.Close();
                 }
             }
             catch (Exception ex)
