@@ -979,9 +979,9 @@ namespace CalvaBex.Host
                 string hostName = ReceiveMessageModel.GetStringParam(startParams, "hostName", "");
                 string remoteVersion = ReceiveMessageModel.GetStringParam(startParams, "viewerVersion", "");
                 string remoteOS = ReceiveMessageModel.GetStringParam(startParams, "remoteOS", "");
-                string viewerTopic = ReceiveMessageModel.GetStringParam(startParams, "remoteToken", "");
+                string viewerToken = ReceiveMessageModel.GetStringParam(startParams, "remoteToken", "");
 
-                if (StartRpcFTUApp(domainName, machineId, connectionId, viewerIP, hostName, remoteVersion, remoteOS, receiveData.getReplyToUserName(), viewerTopic))
+                if (StartRpcFTUApp(domainName, machineId, connectionId, viewerIP, hostName, remoteVersion, remoteOS, receiveData.getReplyToUserName(), viewerToken))
                 {
                     if (string.IsNullOrWhiteSpace(sessionKey))
                     {
@@ -2157,8 +2157,7 @@ namespace CalvaBex.Host
             int currentPosition = ProxyServerManager.Instance.GetCurrentProxyPosition(pipe.Name);
             if (currentPosition != -1)
             {
-                int excludePosition = currentPosition;
-                var detail = ProxyServerManager.Instance.SetNextNearestProxyServer(excludePosition);
+                var detail = ProxyServerManager.Instance.GetNextNearestProxyServer(currentPosition);
                 if (detail != null)
                 {
                     ProxyServerManager.Instance.SetNextNearestProxyServer(pipe.Name, detail);
@@ -2244,10 +2243,9 @@ namespace CalvaBex.Host
                         var response = await CommunicationManager.Instance.UpdateStartTimeAsync(input, cancellationToken);
                         if (response != null && response.IsSuccess())
                         {
-                            string sessionId = string.Empty;
                             var successResponse = response as SuccessResponse;
-                            LogStartTimeResponse LogStartTimeResponse = successResponse.GetResponse<LogStartTimeResponse>();
-                            sessionId = LogStartTimeResponse.LogSesionID;
+                            LogStartTimeResponse logStartTimeResponse = successResponse.GetResponse<LogStartTimeResponse>();
+                            string sessionId = logStartTimeResponse.LogSesionID;
                             pipe.LogSessionId = sessionId;
                             namedPipe.SetLogSessionId(pipe, sessionId);
 
@@ -2256,7 +2254,7 @@ namespace CalvaBex.Host
 
                             namedPipe.WriteToPipe(pipe.Name, CalvaBexPerformanceGeneralCommands.LOGSESSIONID2001, pipe.LogSessionId);
                             isApiCalledSuccess = true;
-                            LogWriter.Info("For the machine " + ConnectionData.MachineID + " Start time: " + pipe.StartTime + " LogSesionId " + LogStartTimeResponse.LogSesionID + " received as response from updateStartTime api");
+                            LogWriter.Info("For the machine " + ConnectionData.MachineID + " Start time: " + pipe.StartTime + " LogSesionId " + logStartTimeResponse.LogSesionID + " received as response from updateStartTime api");
                         }
                         rpcSessionLog.MarkApiCallProgress(pipe, false);
                     }
@@ -2652,9 +2650,9 @@ namespace CalvaBex.Host
             rpcAppChatConnector.CloseApp(machineId + "_Chat");
         }
 
-        public void SetShowAccessDetails(bool ShowAccessDetails)
+        public void SetShowAccessDetails(bool showAccessDetails)
         {
-            isShowAccessDetails = ShowAccessDetails;
+            isShowAccessDetails = showAccessDetails;
         }
 
         public bool GetShowAccessDetails()

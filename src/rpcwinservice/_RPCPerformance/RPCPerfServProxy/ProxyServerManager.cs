@@ -110,14 +110,14 @@ namespace CalvaBex.Host
             return long.MaxValue;
         }
 
-        public Tuple<int, ProxyServerDetail> SetNextNearestProxyServer(int CurrentProxyPosition)
+        public Tuple<int, ProxyServerDetail> GetNextNearestProxyServer(int currentProxyPosition)
         {
             Tuple<int, ProxyServerDetail> serverInfo = null;
             ProxyServers proxyServers = StorageFactory.DefaultStorage.NearestServers();
 
             if (proxyServers != null)
             {
-                switch (CurrentProxyPosition)
+                switch (currentProxyPosition)
                 {
                     case 1:
                         serverInfo = new Tuple<int, ProxyServerDetail>(2, proxyServers.Server2);
