@@ -72,12 +72,12 @@ namespace CalvaBex.Host
         private bool bReconnect = false;
 
         private bool bInvalidToken = false;
-        private CalvaBex.Common.PrintingUtility printingUtility;
+        private PrintingUtility printingUtility;
         private Dictionary<string, string> Sessionlist;
 
         public HostManager()
         {
-            commManager.OnClosed += new Action(CommManager_OnClosed);
+            commManager.OnClosed += CommManager_OnClosed;
             commManager.OnWebSocketClosed += CommManager_OnWebSocketClosed;
 
             rpcAppConnector.OnProcessExit += RpcAppConnector_OnProcessExit;
@@ -136,7 +136,7 @@ namespace CalvaBex.Host
             if (!processItem.IsNormalExit)
             {
                 LogWriter.Debug("Host Exited Abnormally");
-                Thread restart = new Thread(new ThreadStart(() =>
+                Thread restart = new Thread(() =>
                 {
                     LogWriter.Debug("Restart Codec Thread - Starts");
                     try
@@ -161,7 +161,7 @@ namespace CalvaBex.Host
                         LogWriter.Error("Exception in Restart Codec Thread: " + ex.Message);
                     }
                     LogWriter.Debug("Restart Codec Thread - Ends");
-                }));
+                });
                 restart.Start();
             }
             else
@@ -432,7 +432,7 @@ namespace CalvaBex.Host
             Dictionary<string, string> startParams = receiveData.getParams();
             string viewerIp = ReceiveMessageModel.GetStringParam(startParams, "viewerIp", "");
             string viewerSessionTime = ReceiveMessageModel.GetStringParam(startParams, "viewerLastSessionTime", "");
-            UpdateHostSessionLogDetails(ToHostUpdateStatus(viewerIp, viewerSessionTime, string.Empty, 1));
+            UpdateHostSessionLogDetails(ToHostUpdateStatus(viewerIp, viewerSessionTime, string.Empty, (int)HostUpdateStatusMode.ViewerDetails));
         }
 
         private bool ErrorMessageProcessing(string response)
@@ -1074,7 +1074,7 @@ namespace CalvaBex.Host
                     var fileInfo = dirInfo.GetFiles("*.txt");
                     if (fileInfo != null)
                     {
-                        foreach (System.IO.FileInfo file in fileInfo)
+                        foreach (FileInfo file in fileInfo)
                         {
                             LogWriter.Debug("Starting RPCApp after restart");
                             //Read start parameter
@@ -1319,7 +1319,7 @@ namespace CalvaBex.Host
             try
             {
                 isAppExit = true;
-                commManager.OnClosed -= new Action(CommManager_OnClosed);
+                commManager.OnClosed -= CommManager_OnClosed;
                 commManager.OnWebSocketClosed -= CommManager_OnWebSocketClosed;
 
                 rpcAppConnector.OnProcessExit -= RpcAppConnector_OnProcessExit;
@@ -1689,7 +1689,7 @@ namespace CalvaBex.Host
                     return false;
                 }
 
-                int timeElapsed = Convert.ToInt32((Int32)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds - connectionInfo.LastTryEpochSeconds);
+                int timeElapsed = (int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds - connectionInfo.LastTryEpochSeconds;
 
                 int remainingTime = Convert.ToInt32(Math.Pow(2, (connectionInfo.FailCount - 2)) * 60);
 
@@ -1941,7 +1941,7 @@ namespace CalvaBex.Host
 
         public void StartPublicIPAddressThread()
         {
-            var pIpThread = new Thread(new ThreadStart(getHostPublicIPAddress));
+            var pIpThread = new Thread(getHostPublicIPAddress);
             pIpThread.Start();
         }
 
@@ -2083,7 +2083,7 @@ namespace CalvaBex.Host
 
         private void startWaitforHelpDeskStartStatusThread(string pipeName)
         {
-            new Thread(new ParameterizedThreadStart((x) => { waitforHelpDeskStartStatus(pipeName); })) { IsBackground = true }.Start();
+            new Thread(() => { waitforHelpDeskStartStatus(pipeName); }) { IsBackground = true }.Start();
         }
 
         private void waitforHelpDeskStartStatus(string pipeName)
@@ -2667,7 +2667,7 @@ namespace CalvaBex.Host
             input.SessionId = fileTransferLog.session_id;
             input.Token = fileTransferLog.token;
             input.ProxyTopic = fileTransferLog.proxy_topic;
-            input.Files = CalvaBexSuite.Model.FileDetail.ToList(fileTransferLog.files);
+            input.Files = FileDetail.ToList(fileTransferLog.files);
             try
             {
                 var response = await CommunicationManager.Instance.UpdateFileTransferAsync(input, cancellationToken);
@@ -2886,7 +2886,7 @@ namespace CalvaBex.Host
                     if (i == 0)
                     {
                         string launchPerfMinArgs = "appMode=host launchMode=stop";
-                        System.Diagnostics.Process.Start(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HelpDeskPerformanceLauncher.exe"), launchPerfMinArgs);
+                        System.Diagnostics.Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HelpDeskPerformanceLauncher.exe"), launchPerfMinArgs);
                         break;
                     }
                 }
@@ -2914,7 +2914,7 @@ namespace CalvaBex.Host
 
         private void waitforHelpDeskCloseConnectionThread()
         {
-            new Thread(new ThreadStart(waitforHelpDeskCloseConnection)) { IsBackground = true }.Start();
+            new Thread(waitforHelpDeskCloseConnection) { IsBackground = true }.Start();
         }
 
         private void waitforHelpDeskCloseConnection()

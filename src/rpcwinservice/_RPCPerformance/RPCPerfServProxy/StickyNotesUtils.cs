@@ -71,9 +71,6 @@ namespace CalvaBex.Host
                 try
                 {
                     IsPipeThreadExit = false;
-                    PipeSecurity pipesec = new PipeSecurity();
-                    PipeAccessRule aceEveryone = new PipeAccessRule("Everyone", PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow);
-                    pipesec.AddAccessRule(aceEveryone);
                     pipeServerStream = PipeServerFactory.Create(pipeName);
                     pipeServerStream.WaitForConnection();
                 }
@@ -153,9 +150,7 @@ namespace CalvaBex.Host
             {
                 if (pipeServerStream != null && pipeServerStream.IsConnected)
                 {
-                    string p1 = pipe.ViewerName;
-                    string p2 = pipe.Name;
-                    WritePipeStream((int)status, p1 + "|" + p2);
+                    WritePipeStream((int)status, pipe.ViewerName + "|" + pipe.Name);
                 }
                 else
                 {
