@@ -1941,8 +1941,8 @@ namespace CalvaBex.Host
 
         public void StartPublicIPAddressThread()
         {
-            var pIpThread = new Thread(getHostPublicIPAddress);
-            pIpThread.Start();
+            var publicIPThread = new Thread(getHostPublicIPAddress);
+            publicIPThread.Start();
         }
 
         private void getHostPublicIPAddress()
